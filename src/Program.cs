@@ -1,0 +1,1 @@
+return DordeLor.Loader.Updater.UpdaterEntry.Run(args);
