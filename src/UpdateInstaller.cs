@@ -116,7 +116,7 @@ internal sealed class UpdateInstaller
         }
     }
 
-    private static string ResolveUpdateRoot()
+    internal static string ResolveUpdateRoot()
     {
         // The environment variable overrides the data root; if it is empty or whitespace, local
         // application data is used.

@@ -11,16 +11,25 @@ internal sealed class UpdateLog
 
     public UpdateLog(string updateRoot)
     {
-        path = string.Empty;
+        path = Path.Combine(updateRoot, "updater.log");
     }
 
     [Conditional("DEBUG")]
     public void Write(string message)
     {
+        File.AppendAllText(path, $"{DateTime.UtcNow:O} {message.ReplaceLineEndings(" ")}{Environment.NewLine}");
     }
 
     [Conditional("DEBUG")]
     public static void TryWriteFatal(Exception exception)
     {
+        try
+        {
+            new UpdateLog(UpdateInstaller.ResolveUpdateRoot()).Write(exception.ToString());
+        }
+        catch
+        {
+            // A log that cannot be written must not change the exit code.
+        }
     }
 }
