@@ -104,7 +104,7 @@ internal sealed class UpdateInstaller
         {
             UpdateLog.TryWriteFatal(ex);
             // Exit code 2 means validation or installation failed; any completed steps were rolled
-            // back before the exception reached here.
+            // back before the exception reached here, or it names the steps that could not be.
             return 2;
         }
         finally
@@ -234,8 +234,9 @@ internal sealed class UpdateInstaller
                 completed.Add((target, backup));
             }
         }
-        catch
+        catch (Exception installFailure)
         {
+            var failures = new List<Exception> { installFailure };
             for (var index = completed.Count - 1; index >= 0; index--)
             {
                 var (target, backup) = completed[index];
@@ -253,11 +254,16 @@ internal sealed class UpdateInstaller
                         File.Move(temp, target, overwrite: true);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    failures.Add(ex);
                 }
             }
 
+            // A step that could not be undone is reported with the install failure, so the
+            // installation is not taken as restored.
+            if (failures.Count > 1)
+                throw new AggregateException("The install failed and rollback did not restore every file.", failures);
             throw;
         }
     }
