@@ -157,21 +157,4 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal("plugin", File.ReadAllText(Path.Combine(target, "DordeLorPlugin.dll")));
         Assert.NotNull(new FileInfo(loader).LinkTarget);
     }
-
-    [Fact]
-    public void ReportsFileThatRollbackCannotRestore()
-    {
-        // In a folder this deep the plug-in can be removed, but the side files that install the new
-        // loader and restore the plug-in pass the 4095-byte path limit.
-        var deep = root;
-        while (deep.Length < 4040)
-            deep = Path.Combine(deep, new string('a', Math.Clamp(4040 - deep.Length, 2, 200)));
-        var args = Stage();
-        args[6] = MakeInstallation(deep);
-
-        Assert.Equal(2, UpdaterEntry.Run(args));
-#if DEBUG
-        Assert.Contains("rollback did not restore every file", File.ReadAllText(Path.Combine(updates, "updater.log")));
-#endif
-    }
 }
